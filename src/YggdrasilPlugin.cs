@@ -26,7 +26,7 @@ namespace YggdrasilNetwork
     {
         /// <summary>
         /// The GUID also serves as the Harmony id and names the BepInEx config file, so changing it
-        /// leaves old settings behind and breaks UnpatchSelf matching.
+        /// leaves old settings behind and breaks UnpatchAll matching.
         /// </summary>
         public const string PluginGuid = "ralletro.valheim.yggdrasilnetwork";
         public const string PluginName = "Yggdrasil Network";
@@ -114,9 +114,9 @@ namespace YggdrasilNetwork
 
         private void OnDestroy()
         {
-            // UnpatchSelf removes only patches made under this instance's id. The null check
-            // covers an Awake that failed before _harmony was created.
-            _harmony?.UnpatchSelf();
+            // UnpatchAll with this instance's id removes only the patches made under it. The null
+            // check covers an Awake that failed before _harmony was created.
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 

@@ -124,7 +124,7 @@ namespace YggdrasilNetwork.UI
             if (!_instance || !InventoryGui.instance || IsOpen) { return; }
             _instance._remotePending = true;
             _instance._remoteUnlimited = unlimited;
-            LinkedChests.Query(queueIfUnavailable: true);
+            LinkedChests.Query(true);
         }
 
         private bool _remotePending;
