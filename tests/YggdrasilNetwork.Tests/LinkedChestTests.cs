@@ -1,0 +1,148 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using YggdrasilNetwork.I18n;
+using YggdrasilNetwork.Network;
+using YggdrasilNetwork.UI;
+
+namespace YggdrasilNetwork.Tests
+{
+    public class LinkedChestTests
+    {
+        private const string Linked = "piece_runevault_linkedchest";
+        private const string Abyssal = "piece_runevault_abyssalchest";
+
+        /// <summary>The player holds the hammer with the piece selected; the tracker queries within five seconds.</summary>
+        private static void Select(string prefab)
+        {
+            Player p = Host.Player;
+            ItemDrop.ItemData hammer = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_buildPieces)
+                                       ?? World.GiveItem("Hammer");
+            if (!p.IsItemEquiped(hammer)) p.EquipItem(hammer);
+            p.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>());
+            World.Advance(6f);
+            World.Step(3);
+        }
+
+        [Fact]
+        public void LinkedAndAbyssalChestsKeepToTheirPlacementLimits()
+        {
+            Host.Fresh();
+            Select(Linked);
+            Assert.Null(Host.Place(Linked, new Vector3(5, 0, 0)));
+            Assert.Equal("[Center] " + Texts.T("rv_linked_needs_level"), Host.LastMessage);
+
+            ZoneSystem.instance.SetGlobalKey("runevault_core_lvl1");
+            for (int i = 0; i < 3; i++) Assert.NotNull(Host.Place(Linked, new Vector3(5, 0, 3 * i)));
+            Assert.Null(Host.Place(Linked, new Vector3(5, 0, 9)));
+            Assert.Equal("[Center] " + Texts.T("rv_linked_limit", 3), Host.LastMessage);
+
+            GameObject abyssal = Host.Place(Abyssal, new Vector3(-5, 0, 0));
+            Assert.NotNull(abyssal);
+            Assert.Equal("$rv_abyssal_name", abyssal.GetComponent<Container>().m_name);
+            Assert.Equal(64, abyssal.GetComponent<Container>().GetInventory().GetWidth()
+                             * abyssal.GetComponent<Container>().GetInventory().GetHeight());
+            Assert.Null(Host.Place(Abyssal, new Vector3(-5, 0, 4)));
+            Assert.Equal("[Center] " + Texts.T("rv_abyssal_limit"), Host.LastMessage);
+            abyssal.GetComponent<WearNTear>().Destroy();
+            Select(Abyssal);
+            Assert.NotNull(Host.Place(Abyssal, new Vector3(-5, 0, 4)));
+        }
+    
+        /// <summary>The player walks there, places a linked chest holding the items, and walks back: the chest is left as its ZDO.</summary>
+        private static ZDO FarChest(Vector3 at, string item, int amount)
+        {
+            Host.Player.transform.position = at;
+            World.Step();
+            Container chest = Host.Place(Linked, at).GetComponent<Container>();
+            chest.GetInventory().AddItem(World.CreateItem(item, amount));
+            ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
+            Host.Player.transform.position = Vector3.zero;
+            World.Step(2);
+            Assert.False(ZNetScene.instance.FindInstance(zdo));
+            return zdo;
+        }
+
+        private static string Use(GameObject go)
+        {
+            World.Advance(2f);
+            Host.Player.Interact(go, false, false);
+            World.Step(3);
+            Host.Player.Interact(go, false, false);
+            return Host.LastMessage;
+        }
+
+        [Fact]
+        public void FarLinkedChestIsCountedByTheCoreAndListedByTheTerminal()
+        {
+            Host.Fresh();
+            ZoneSystem.instance.SetGlobalKey("runevault_core_lvl1");
+            FarChest(new Vector3(1000, 0, 0), "Iron", 20);
+            GameObject core = Host.Place("piece_runevault_core", Vector3.zero);
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            YggdrasilPlugin.DebugLog.Value = true;
+            Console.SetOut(log);
+            try
+            {
+                Assert.StartsWith("[Center] " + Texts.T("rv_core_summary", 1, 1, 20), Use(core));
+            }
+            finally
+            {
+                Console.SetOut(console);
+                YggdrasilPlugin.DebugLog.Value = false;
+            }
+            Assert.Contains("[Debug] Servidor: núcleo True, 0 pilares, 1 cofres en la red", log.ToString());
+            Assert.Contains("[Debug] Red según el servidor: núcleo True, 0 pilares, 1 cofres (1 vinculados)", log.ToString());
+            Host.Player.Interact(Host.Place("piece_runevault_terminal", new Vector3(2, 0, 0)), false, false);
+            World.Step(2);
+            Assert.Equal("20", Amount(Cell()));
+        }
+
+        private static ItemCell Cell() => UnityEngine.Object.FindObjectsOfType<ItemCell>().Single(c => c.gameObject.activeInHierarchy);
+
+        private static string Amount(ItemCell cell) =>
+            cell.GetComponentsInChildren<Text>().Single(t => t.alignment == TextAnchor.LowerRight).text;
+
+        [Fact]
+        public void TakingFromAFarLinkedChestGoesThroughTheServer()
+        {
+            Host.Fresh();
+            ZoneSystem.instance.SetGlobalKey("runevault_core_lvl1");
+            ZDO far = FarChest(new Vector3(1000, 0, 0), "Iron", 20);
+            Host.Place("piece_runevault_core", Vector3.zero);
+            Host.Player.Interact(Host.Place("piece_runevault_terminal", new Vector3(2, 0, 0)), false, false);
+            World.Advance(2f);
+            World.Step(3);
+            Cell().OnPointerClick(new PointerEventData { button = PointerEventData.InputButton.Left });
+            UnityEngine.Object.FindObjectsOfType<InputField>().Single(f => f.gameObject.activeInHierarchy && f.characterLimit == 6).text = "5";
+            Input.Press(KeyCode.Return);
+            World.Step();
+            Input.Release(KeyCode.Return);
+            World.Step(3);
+            Assert.Equal(5, Host.Player.GetInventory().CountItems("$item_iron"));
+            Assert.Equal(15, Count(far, "$item_iron"));
+            World.Advance(1f);
+            World.Step(3);
+            Assert.Equal("15", Amount(Cell()));
+
+            InventoryGui.instance.ClickGrid(InventoryGui.instance.m_playerGrid,
+                Host.Player.GetInventory().GetAllItems().Single(), InventoryGrid.Modifier.Move);
+            World.Step(3);
+            Assert.Equal(20, Count(far, "$item_iron"));
+            Assert.Empty(Host.Player.GetInventory().GetAllItems());
+        }
+
+        /// <summary>The items saved in a chest's ZDO.</summary>
+        private static int Count(ZDO zdo, string name)
+        {
+            var inv = new Inventory("zdo", null, 8, 8);
+            inv.Load(new ZPackage(zdo.GetByteArray(ZDOVars.s_items)));
+            return inv.CountItems(name);
+        }
+}
+}
