@@ -144,5 +144,115 @@ namespace YggdrasilNetwork.Tests
             inv.Load(new ZPackage(zdo.GetByteArray(ZDOVars.s_items)));
             return inv.CountItems(name);
         }
+
+        private static void Query()
+        {
+            LinkedChests.Query(true);
+            World.Step(2);
+        }
+
+        private static NetworkItem Iron => new NetworkItem(World.CreateItem("Iron"));
+
+        [Fact]
+        public void LinkedLimitCountsTheServersAnswerAndRisesOnceTheQueenFalls()
+        {
+            Host.Fresh();
+            ZoneSystem.instance.SetGlobalKey("runevault_core_lvl1");
+            World.Place(Linked, new Vector3(300, 0, 0), 2002);
+            World.Place(Linked, new Vector3(300, 0, 5), 2002);
+            Select(Linked);
+            Assert.NotNull(Host.Place(Linked, new Vector3(5, 0, 0)));
+            Assert.Null(Host.Place(Linked, new Vector3(5, 0, 3)));
+            ZoneSystem.instance.SetGlobalKey("defeated_queen");
+            for (int i = 0; i < 7; i++) Assert.NotNull(Host.Place(Linked, new Vector3(5, 0, 3 + 3 * i)));
+            Assert.Null(Host.Place(Linked, new Vector3(-5, 0, 0)));
+            Assert.Equal("[Center] " + Texts.T("rv_linked_limit", 10), Host.LastMessage);
+        }
+
+        [Fact]
+        public void ServerListsTheChainedNetworkAndFarLinkedChestsButNotOthersOwnerlessOrPrivateOnes()
+        {
+            Host.Fresh();
+            GameObject core = Host.Place("piece_runevault_core", Vector3.zero);
+            World.Place("piece_runevault_pillar", new Vector3(7, 0, 0));
+            World.Place("piece_runevault_pillar", new Vector3(16, 0, 0));
+            World.Place("piece_runevault_pillar", new Vector3(60, 0, 0));
+            Vector3[] listed = { new Vector3(-3, 0, 0), new Vector3(25, 0, 0), new Vector3(0, 0, 3), new Vector3(2000, 0, 0) };
+            World.Place("piece_chest_wood", listed[0]);
+            World.Place("piece_chest_wood", listed[1]);
+            World.Place("piece_chest_private", listed[2]);
+            World.Place(Linked, listed[3], 2002);
+            World.Place("piece_chest_wood", new Vector3(0, 0, -3), 0L);
+            World.Place("piece_chest_private", new Vector3(3, 0, 3), 2002);
+            World.Place("piece_chest_wood", new Vector3(40, 0, 0));
+            Query();
+            Assert.True(LinkedChests.HasCore);
+            Assert.Equal(new[] { new Vector3(7, 0, 0), new Vector3(16, 0, 0) }, LinkedChests.Pillars.OrderBy(p => p.x));
+            Assert.Equal(listed.OrderBy(p => p.x).ThenBy(p => p.z), LinkedChests.Known.Select(c => c.Position).OrderBy(p => p.x).ThenBy(p => p.z));
+            // The three loaded ones count once, the far linked one as a FarLinkedChest.
+            Assert.StartsWith("[Center] " + Texts.T("rv_core_summary", 4, 0, 0), Use(core));
+        }
+
+        [Theory]
+        [InlineData(true, false, 2002, false)]
+        [InlineData(true, true, 2002, true)]
+        [InlineData(false, false, 2002, true)]
+        [InlineData(true, false, World.LocalId, true)]
+        public void AnotherPlayersEnabledWardHidesAFarLinkedChestUnlessItPermitsThePlayer(bool enabled, bool permitted, long wardOwner, bool listed)
+        {
+            Host.Fresh();
+            World.Place(Linked, new Vector3(1000, 0, 0), 2002);
+            PrivateArea ward = World.Place("guard_stone", new Vector3(1010, 0, 0), wardOwner).GetComponent<PrivateArea>();
+            ward.SetEnabled(enabled);
+            if (permitted) ward.AddPermitted(World.LocalId, "Vikingo");
+            Query();
+            Assert.Equal(listed, LinkedChests.Known.Any());
+        }
+
+        [Theory]
+        [InlineData(10f, true)]
+        [InlineData(500f, false)]
+        [InlineData(-1f, false)]
+        public void TakeAndStoreGoToTheOwnerNearTheChestOrTheServerTakesTheChest(float ownerDistance, bool forwarded)
+        {
+            Host.Fresh();
+            ZoneSystem.instance.SetGlobalKey("runevault_core_lvl1");
+            Vector3 at = new Vector3(1000, 0, 0);
+            ZDO far = FarChest(at, "Iron", 20);
+            far.SetOwner(2002);
+            if (ownerDistance >= 0) World.AddPeer(2002, at + new Vector3(ownerDistance, 0, 0));
+            World.Step(2);
+            Query();
+            LinkedChests.RemoteChest chest = LinkedChests.Known.Single();
+            LinkedChests.RequestTake(chest, Iron, 5);
+            World.Step(3);
+            Assert.Equal(5, Host.Player.GetInventory().CountItems("$item_iron"));
+            LinkedChests.RequestStore(chest, Host.Player, Host.Player.GetInventory().GetAllItems().Single(), 3);
+            World.Step(3);
+            Assert.Equal(2, Host.Player.GetInventory().CountItems("$item_iron"));
+            Assert.Equal(18, Count(far, "$item_iron"));
+            Assert.Equal(forwarded ? 2002 : World.LocalId, far.GetOwner());
+        }
+
+        [Fact]
+        public void AChestGoneFromTheWorldReturnsEverythingAndLeavesTheList()
+        {
+            Host.Fresh();
+            ZoneSystem.instance.SetGlobalKey("runevault_core_lvl1");
+            ZDO far = FarChest(new Vector3(1000, 0, 0), "Iron", 20);
+            Query();
+            LinkedChests.RemoteChest chest = LinkedChests.Known.Single();
+            ZDOMan.instance.DestroyZDO(far);
+            World.GiveItem("Iron", 7);
+            LinkedChests.RequestStore(chest, Host.Player, Host.Player.GetInventory().GetAllItems().Single(), 7);
+            World.Step(3);
+            Assert.Equal(7, Host.Player.GetInventory().CountItems("$item_iron"));
+            Assert.Equal("[TopLeft] " + Texts.T("rv_store_failed", "Hierro"), Host.LastMessage);
+            LinkedChests.RequestTake(chest, Iron, 5);
+            World.Step(3);
+            Assert.Equal(7, Host.Player.GetInventory().CountItems("$item_iron"));
+            Assert.Equal("[TopLeft] " + Texts.T("rv_take_failed"), Host.LastMessage);
+            Assert.Empty(LinkedChests.Known);
+        }
 }
 }
