@@ -52,7 +52,7 @@ namespace YggdrasilNetwork.Tests
             Select(Abyssal);
             Assert.NotNull(Host.Place(Abyssal, new Vector3(-5, 0, 4)));
         }
-    
+
         /// <summary>The player walks there, places a linked chest holding the items, and walks back: the chest is left as its ZDO.</summary>
         private static ZDO FarChest(Vector3 at, string item, int amount)
         {
@@ -254,5 +254,5 @@ namespace YggdrasilNetwork.Tests
             Assert.Equal("[TopLeft] " + Texts.T("rv_take_failed"), Host.LastMessage);
             Assert.Empty(LinkedChests.Known);
         }
-}
+    }
 }
