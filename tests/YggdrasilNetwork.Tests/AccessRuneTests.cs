@@ -25,23 +25,9 @@ namespace YggdrasilNetwork.Tests
             World.Step(2);
         }
 
-        /// <summary>Gives the item and moves it to a slot out of the hotbar.</summary>
-        private static ItemDrop.ItemData Give(string prefab, int amount, int x, int y)
-        {
-            ItemDrop.ItemData item = World.GiveItem(prefab, amount);
-            Inv.MoveItemToThis(Inv, item, amount, x, y);
-            return item;
-        }
-
         private static void Use(string rune)
         {
             Host.Player.UseItem(null, Inv.GetAllItems().First(i => i.m_dropPrefab.name == rune), true);
-            World.Step(3);
-        }
-
-        private static void Click(Component target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
-        {
-            ((IPointerClickHandler)target).OnPointerClick(new PointerEventData { button = button });
             World.Step(3);
         }
 
@@ -79,7 +65,7 @@ namespace YggdrasilNetwork.Tests
 
             Assert.True(TerminalWindow.IsOpen);
             Assert.Equal("30", Amount);
-            Click(Cell, PointerEventData.InputButton.Right);
+            Host.Click(Cell, PointerEventData.InputButton.Right);
             ItemDrop.ItemData wood = Inv.GetAllItems().Single(i => i.m_shared.m_name == "$item_wood");
             Assert.Equal(1, wood.m_stack);
             World.Advance(1f);
@@ -122,12 +108,12 @@ namespace YggdrasilNetwork.Tests
         {
             Host.Fresh();
             Network(1500f, AccessRune.AccessPrefab);
-            ItemDrop.ItemData rune = Give(AccessRune.AccessPrefab, 1, 0, 1);
-            Give("Wood", 5, 1, 1);
+            ItemDrop.ItemData rune = Host.Give(AccessRune.AccessPrefab, 1, 0, 1);
+            Host.Give("Wood", 5, 1, 1);
             Use(AccessRune.AccessPrefab);
             Assert.True(TerminalWindow.IsOpen);
 
-            Click(Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<Text>().text == Texts.T("rv_store_existing")));
+            Host.Click(Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<Text>().text == Texts.T("rv_store_existing")));
             Assert.Equal(0, Inv.CountItems("$item_wood"));
             Assert.Contains(rune, Inv.GetAllItems());
 

@@ -35,14 +35,6 @@ namespace YggdrasilNetwork.Tests
             return chest;
         }
 
-        private static ItemDrop.ItemData Give(string prefab, int amount, int x, int y)
-        {
-            ItemDrop.ItemData item = World.CreateItem(prefab, amount);
-            item.m_gridPos = new Vector2i(x, y);
-            Own.GetAllItems().Add(item);
-            return item;
-        }
-
         // The Quick Stack hotkey, then the one-second wait.
         private static void QuickStack(float wait = 1.1f)
         {
@@ -103,7 +95,7 @@ namespace YggdrasilNetwork.Tests
             LoadQuickStack();
             Container chest = Network();
             chest.SetInUse(true); // another player has it open
-            Give("Wood", 12, 0, 1);
+            Host.Give("Wood", 12, 0, 1);
             try
             {
                 if (muc) Chainloader.PluginInfos[Compat.MultiUserChestGuid] = new PluginInfo();
@@ -123,9 +115,9 @@ namespace YggdrasilNetwork.Tests
             Host.Fresh();
             LoadQuickStack();
             Inventory chest = Network().GetInventory();
-            Give("Wood", 3, 0, 0);
-            Give("Wood", 12, 0, 1);
-            ItemDrop.ItemData iron = Give("Iron", 10, 1, 1);
+            Host.Give("Wood", 3, 0, 0);
+            Host.Give("Wood", 12, 0, 1);
+            ItemDrop.ItemData iron = Host.Give("Iron", 10, 1, 1);
             UserConfig config = UserConfig.GetPlayerConfig(World.LocalId);
             config.ToggleItemNameFavorite(iron);
             try
@@ -151,7 +143,7 @@ namespace YggdrasilNetwork.Tests
             LoadQuickStack();
             Inventory chest = Network().GetInventory();
             Host.Player.transform.position = new Vector3(-7, 0, 0);
-            Give("Wood", 12, 0, 1);
+            Host.Give("Wood", 12, 0, 1);
             QuickStack();
             Assert.Equal((12, 5), (Own.CountItems("$item_wood"), chest.CountItems("$item_wood")));
             Assert.Equal("[Center] Nothing here to send.", Host.LastMessage);
@@ -167,7 +159,7 @@ namespace YggdrasilNetwork.Tests
             Network();
             if (chestInItsRange)
                 Host.Place("piece_chest_wood", new Vector3(2, 0, 0)).GetComponent<Container>().GetInventory().AddItem(World.CreateItem("Stone", 1));
-            Give("Stone", 4, 0, 1);
+            Host.Give("Stone", 4, 0, 1);
             QuickStack();
             if (chestInItsRange) Assert.Equal(0, Own.CountItems("$item_stone"));
             Assert.Equal(shown, Host.LastMessage);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using YggdrasilNetwork.Network;
 using YggdrasilNetwork.UI;
@@ -67,6 +68,23 @@ namespace YggdrasilNetwork.Tests
             return UnityEngine.Object.FindObjectsOfType<Piece>()
                 .Where(p => p.name.StartsWith(prefab) && p.transform.position == position)
                 .Select(p => p.gameObject).LastOrDefault();
+        }
+
+        /// <summary>Puts a stack in the player's inventory at that grid slot (row 0 is the hotbar).</summary>
+        internal static ItemDrop.ItemData Give(string prefab, int amount, int x, int y)
+        {
+            ItemDrop.ItemData item = World.CreateItem(prefab, amount);
+            item.m_gridPos = new Vector2i(x, y);
+            Player.GetInventory().GetAllItems().Add(item);
+            return item;
+        }
+
+        /// <summary>The host fires the pointer click on the object, then runs frames (the RPCs travel).</summary>
+        internal static void Click(Component target, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int frames = 3)
+        {
+            foreach (IPointerClickHandler h in target.GetComponents<IPointerClickHandler>())
+                h.OnPointerClick(new PointerEventData { button = button });
+            World.Step(frames);
         }
 
         internal static string LastMessage => MessageHud.instance.m_shown.LastOrDefault() ?? "";

@@ -33,14 +33,6 @@ namespace YggdrasilNetwork.Tests
             + string.Concat(c.GetComponentsInChildren<Text>().Select(t => t.text))));
         private static ItemCell Cell(string prefab) => Cells.First(c => ItemOf(c).Name == World.CreateItem(prefab).m_shared.m_name);
 
-        /// <summary>The host fires the pointer click on the object, then runs frames (the RPCs travel).</summary>
-        private static void Click(Component target, Btn b = Btn.Left, int frames = 3)
-        {
-            foreach (IPointerClickHandler h in target.GetComponents<IPointerClickHandler>())
-                h.OnPointerClick(new PointerEventData { button = b });
-            World.Step(frames);
-        }
-
         private static Button Button(Transform root, string label) => root.GetComponentsInChildren<Button>(true)
             .First(b => b.GetComponentInChildren<Text>(true).text == label);
 
@@ -57,14 +49,6 @@ namespace YggdrasilNetwork.Tests
             Container c = Host.Place("piece_chest_wood", pos).GetComponent<Container>();
             foreach (var (item, n) in items) c.GetInventory().AddItem(World.CreateItem(item, n));
             return c;
-        }
-
-        private static ItemDrop.ItemData Give(string prefab, int n, int x, int y)
-        {
-            ItemDrop.ItemData item = World.CreateItem(prefab, n);
-            item.m_gridPos = new Vector2i(x, y);
-            Inv.GetAllItems().Add(item);
-            return item;
         }
 
         private static GameObject Terminal()
@@ -139,7 +123,7 @@ namespace YggdrasilNetwork.Tests
             World.Step();
             Assert.Empty(Cells);
             Assert.Equal("Nada coincide con la búsqueda.", Footer);
-            Click(Button(Panel, "X"));
+            Host.Click(Button(Panel, "X"));
             Assert.Equal(7, Cells.Count);
 
             var tabs = new[] { ("Materiales", "Madera:30,Trofeo de draugr:2"), ("Comida", "Carne asada:3"),
@@ -147,21 +131,21 @@ namespace YggdrasilNetwork.Tests
                 ("Herramientas", "Cebo de pesca:40,Martillo:1"), ("Otros", "") };
             foreach (var (tab, grid) in tabs)
             {
-                Click(Button(Panel, tab));
+                Host.Click(Button(Panel, tab));
                 Assert.Equal(grid, Grid);
                 Assert.Equal(GUIManager.Instance.ValheimOrange, Button(Panel, tab).GetComponentInChildren<Text>().color);
                 Assert.Equal(Color.white, Button(Panel, "Todo").GetComponentInChildren<Text>().color);
             }
-            Click(Button(Panel, "Todo"));
-            Click(Button(Panel, "Nombre"));
+            Host.Click(Button(Panel, "Todo"));
+            Host.Click(Button(Panel, "Nombre"));
             Assert.Equal("Carne asada,Cebo de pesca,Coraza de hierro,Espada de hierro,Madera,Martillo,Trofeo de draugr",
                 string.Join(",", Cells.Select(c => Localization.instance.Localize(ItemOf(c).Name))));
             Assert.Equal(GUIManager.Instance.ValheimOrange, Button(Panel, "Nombre").GetComponentInChildren<Text>().color);
             Assert.Equal(Color.white, Button(Panel, "Cantidad").GetComponentInChildren<Text>().color);
-            Click(Button(Panel, "Tipo"));
+            Host.Click(Button(Panel, "Tipo"));
             Assert.Equal("Madera,Trofeo de draugr,Carne asada,Espada de hierro,Coraza de hierro,Cebo de pesca,Martillo",
                 string.Join(",", Cells.Select(c => Localization.instance.Localize(ItemOf(c).Name))));
-            Click(Button(Panel, "Cantidad"));
+            Host.Click(Button(Panel, "Cantidad"));
             Assert.Equal("Cebo de pesca", Localization.instance.Localize(ItemOf(Cells[0]).Name));
         }
 
@@ -170,7 +154,7 @@ namespace YggdrasilNetwork.Tests
         {
             Host.Fresh();
             var (a, b, _) = OpenNetwork();
-            Click(Cell("Wood"));
+            Host.Click(Cell("Wood"));
             Assert.True(Dialog.gameObject.activeSelf);
             Dialog.GetComponentInChildren<InputField>(true).text = "40";
             Key(KeyCode.Return);
@@ -180,28 +164,28 @@ namespace YggdrasilNetwork.Tests
             Assert.StartsWith("[TopLeft] Tomaste", Host.LastMessage);
             Assert.Equal("Madera:15,Piedra:5", Grid);
 
-            Click(Cell("Wood"), Btn.Right);
+            Host.Click(Cell("Wood"), Btn.Right);
             Assert.Equal(41, Count(Inv, "Wood"));
             Input.Press(KeyCode.LeftControl);
-            Click(Cell("Wood"));
+            Host.Click(Cell("Wood"));
             Input.Release(KeyCode.LeftControl);
             Assert.Equal(55, Count(Inv, "Wood"));
 
             b.GetInventory().AddItem(World.CreateItem("SwordIron"));
             World.Advance(0.6f);
-            Click(Cell("SwordIron"));
+            Host.Click(Cell("SwordIron"));
             Assert.False(Dialog.gameObject.activeSelf);
             Assert.Equal(1, Count(Inv, "SwordIron"));
             Assert.Equal("[TopLeft] Tomaste 1 Espada de hierro.", Host.LastMessage);
 
             // The inventory fills while the request travels: the stones land at the player's feet.
-            Click(Cell("Stone"), Btn.Right, 0);
+            Host.Click(Cell("Stone"), Btn.Right, 0);
             while (Inv.GetEmptySlots() > 0) Inv.AddItem(World.CreateItem("Hammer"));
             World.Step(3);
             Assert.Equal(0, Count(Inv, "Stone"));
             Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "$item_stone" && d.m_itemData.m_stack == 1);
             Assert.Equal("[TopLeft] Tomaste 1 Piedra.", Host.LastMessage);
-            Click(Cell("Stone"), Btn.Right);
+            Host.Click(Cell("Stone"), Btn.Right);
             Assert.Equal("[Center] No se pudo tomar nada.", Host.LastMessage);
             Assert.Equal(4, Count(a.GetInventory(), "Stone"));
         }
@@ -211,7 +195,7 @@ namespace YggdrasilNetwork.Tests
         {
             Host.Fresh();
             OpenNetwork();
-            Click(Cell("Wood"));
+            Host.Click(Cell("Wood"));
             InputField amount = Dialog.GetComponentInChildren<InputField>(true);
             Assert.Equal("Tomar Madera (hay 55)", Dialog.GetComponentsInChildren<Text>(true)[0].text);
             Assert.Equal("50", amount.text);
@@ -219,20 +203,20 @@ namespace YggdrasilNetwork.Tests
                 ("-", "1"), ("10", "10"), ("Pila", "50") };
             foreach (var (button, expected) in steps)
             {
-                Click(Button(Dialog, button));
+                Host.Click(Button(Dialog, button));
                 Assert.Equal(expected, amount.text);
             }
             amount.text = "999";
             Assert.Equal("Tomar 55", Button(Dialog, "Tomar 55").GetComponentInChildren<Text>().text);
             amount.text = "";
             Assert.NotNull(Button(Dialog, "Tomar 1"));
-            Click(Button(Dialog, "+"));
+            Host.Click(Button(Dialog, "+"));
             Assert.Equal("2", amount.text);
             Key(KeyCode.Escape);
             Assert.False(Dialog.gameObject.activeSelf);
             Assert.Equal(0, Count(Inv, "Wood"));
-            Click(Cell("Wood"));
-            Click(Button(Dialog, "Cancelar"));
+            Host.Click(Cell("Wood"));
+            Host.Click(Button(Dialog, "Cancelar"));
             Assert.False(Dialog.gameObject.activeSelf);
             Assert.Equal("Madera:55,Piedra:5", Grid);
         }
@@ -243,7 +227,7 @@ namespace YggdrasilNetwork.Tests
             Host.Fresh();
             var (a, b, _) = OpenNetwork();
             InventoryGui gui = InventoryGui.instance;
-            ItemDrop.ItemData stone = Give("Stone", 10, 0, 1);
+            ItemDrop.ItemData stone = Host.Give("Stone", 10, 0, 1);
             gui.ClickGrid(gui.m_playerGrid, stone, InventoryGrid.Modifier.Move);
             World.Step(3);
             Assert.Equal(15, Count(a.GetInventory(), "Stone"));
@@ -251,32 +235,32 @@ namespace YggdrasilNetwork.Tests
             Assert.Equal("[TopLeft] Guardaste 10 Piedra.", Host.LastMessage);
 
             // Dragged onto a cell, then onto the panel (a left press over it).
-            gui.ClickGrid(gui.m_playerGrid, Give("Wood", 4, 1, 1), InventoryGrid.Modifier.Select);
-            Click(Cell("Stone"));
+            gui.ClickGrid(gui.m_playerGrid, Host.Give("Wood", 4, 1, 1), InventoryGrid.Modifier.Select);
+            Host.Click(Cell("Stone"));
             Assert.Null(gui.GetDragItem());
             Assert.Equal(59, Count(a.GetInventory(), "Wood") + Count(b.GetInventory(), "Wood"));
-            gui.ClickGrid(gui.m_playerGrid, Give("Wood", 6, 1, 1), InventoryGrid.Modifier.Select);
+            gui.ClickGrid(gui.m_playerGrid, Host.Give("Wood", 6, 1, 1), InventoryGrid.Modifier.Select);
             Input.mousePosition = ((Rect)typeof(RectTransform).GetMethod("ScreenRect", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(Panel, null)).center;
             Key(KeyCode.Mouse0);
             Assert.Equal(65, Count(a.GetInventory(), "Wood") + Count(b.GetInventory(), "Wood"));
             Assert.Equal(0, Count(Inv, "Wood"));
 
-            ItemDrop.ItemData armor = Give("ArmorIronChest", 1, 2, 1);
+            ItemDrop.ItemData armor = Host.Give("ArmorIronChest", 1, 2, 1);
             Host.Player.EquipItem(armor);
             b.GetInventory().AddItem(World.CreateItem("ArmorIronChest"));
-            Give("Wood", 5, 0, 0);
-            Give("Wood", 7, 3, 1);
-            Give("Stone", 3, 4, 1);
-            Give("CookedMeat", 2, 5, 1);
+            Host.Give("Wood", 5, 0, 0);
+            Host.Give("Wood", 7, 3, 1);
+            Host.Give("Stone", 3, 4, 1);
+            Host.Give("CookedMeat", 2, 5, 1);
             World.Advance(0.6f);
             gui.ClickGrid(gui.m_playerGrid, armor, InventoryGrid.Modifier.Drop);
             Assert.Equal("[Center] No puedes guardar un objeto equipado.", Host.LastMessage);
-            Click(Button(Panel, "Guardar lo que ya hay en la red"));
+            Host.Click(Button(Panel, "Guardar lo que ya hay en la red"));
             Assert.Equal(new[] { "ArmorIronChest:1", "Wood:5", "CookedMeat:2" },
                 Inv.GetAllItems().Select(i => i.m_dropPrefab.name + ":" + i.m_stack).ToArray());
             Assert.Equal(18, Count(a.GetInventory(), "Stone"));
-            Click(Button(Panel, "Guardar lo que ya hay en la red"));
+            Host.Click(Button(Panel, "Guardar lo que ya hay en la red"));
             Assert.Equal("[Center] No había nada para guardar en la red.", Host.LastMessage);
         }
 
@@ -303,7 +287,7 @@ namespace YggdrasilNetwork.Tests
             Assert.False(TerminalWindow.IsOpen);
 
             Open(terminal);
-            Click(Cell("Wood"));
+            Host.Click(Cell("Wood"));
             World.Step(2);
             Assert.True(GUIManager.IsInputBlocked);
             try
@@ -359,13 +343,13 @@ namespace YggdrasilNetwork.Tests
             Container holder = Chest(A, ("Stone", 5), ("Wood", 450));
             Open(terminal);
             InventoryGui gui = InventoryGui.instance;
-            gui.ClickGrid(gui.m_playerGrid, Give("Stone", 50, 0, 1), InventoryGrid.Modifier.Move);
+            gui.ClickGrid(gui.m_playerGrid, Host.Give("Stone", 50, 0, 1), InventoryGrid.Modifier.Move);
             World.Step(3);
             Assert.Equal(50, Count(holder.GetInventory(), "Stone"));
             Assert.Equal(5, Count(near.GetInventory(), "Stone"));
 
             // The chest fills while the items travel: what does not fit comes back.
-            gui.ClickGrid(gui.m_playerGrid, Give("Stone", 40, 0, 1), InventoryGrid.Modifier.Move);
+            gui.ClickGrid(gui.m_playerGrid, Host.Give("Stone", 40, 0, 1), InventoryGrid.Modifier.Move);
             near.GetInventory().AddItem(World.CreateItem("Stone", 35));
             World.Step(3);
             Assert.Equal(30, Count(Inv, "Stone"));
@@ -401,7 +385,7 @@ namespace YggdrasilNetwork.Tests
                 inUse.SetInUse(true);
                 Open(terminal);
                 Assert.Equal(count + " cofres", F<Text>(Win, "_chestsText").text);
-                Click(Cell("Wood"), Btn.Right);
+                Host.Click(Cell("Wood"), Btn.Right);
                 Assert.Equal(10, Count(inUse.GetInventory(), "Wood"));
                 Assert.Equal(1, Count(Inv, "Wood"));
             }
