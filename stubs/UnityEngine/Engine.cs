@@ -37,8 +37,6 @@ namespace UnityEngine
             }
             foreach (MonoBehaviour b in live)
                 if (b && b.m_started && b.isActiveAndEnabled) Call(b, "Update");
-            foreach (MonoBehaviour b in live)
-                if (b && b.m_started && b.isActiveAndEnabled) Call(b, "LateUpdate");
             foreach (Coroutine co in Coroutines.ToList())
             {
                 if (co.m_done) continue;
@@ -190,12 +188,6 @@ namespace UnityEngine
             foreach (Coroutine co in Coroutines.Where(c => c.m_owner == (object)owner)) co.m_done = true;
         }
 
-        internal static IEnumerator InvokeLater(MonoBehaviour owner, string method, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Call(owner, method);
-        }
-
         private static void Advance(Coroutine co)
         {
             try
@@ -236,9 +228,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
-        public static float fixedDeltaTime => 0.02f;
     }
 
     public enum KeyCode
@@ -262,9 +251,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         /// <summary>Host: the key goes down in the next frame and stays held until released.</summary>
         public static void Press(KeyCode key)

@@ -86,7 +86,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => Set(property, value);
         public Texture GetTexture(string property) => Get<Texture>(property, null);
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
@@ -148,9 +147,6 @@ namespace UnityEngine
             if (colors.Length != _pixels.Length) throw new ArgumentException("Texture2D.SetPixels: tamaño incorrecto");
             Array.Copy(colors, _pixels, colors.Length);
         }
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
         /// <summary>Counts the mip levels the chain would hold; pixels stay as set.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -192,10 +188,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value.Clone(); }
-        public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = (Color[])value.Clone(); }
-        public Vector4[] tangents => (Vector4[])_tangents.Clone();
         public int[] triangles
         {
             get => _triangles.SelectMany(t => t).ToArray();
@@ -227,7 +219,6 @@ namespace UnityEngine
             _triangles[submesh] = (int[])tris.Clone();
             RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => (int[])_triangles[submesh].Clone();
 
         public void RecalculateBounds()
         {
@@ -312,20 +303,6 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
         private readonly HashSet<Material> _owned = new HashSet<Material>();
-        public Bounds bounds
-        {
-            get
-            {
-                MeshFilter mf = GetComponent<MeshFilter>();
-                if (!mf || !mf.sharedMesh) return new Bounds(transform.position, Vector3.zero);
-                Bounds local = mf.sharedMesh.bounds;
-                var b = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,
-                        new Vector3((i & 1) > 0 ? 1 : -1, (i & 2) > 0 ? 1 : -1, (i & 4) > 0 ? 1 : -1))));
-                return b;
-            }
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -386,6 +363,5 @@ namespace UnityEngine
         [SerializeField] private Camera _camera;
         public RenderMode renderMode { get => _renderMode; set => _renderMode = value; }
         public Camera worldCamera { get => _camera; set => _camera = value; }
-        public int sortingOrder { get; set; }
     }
 }

@@ -293,10 +293,8 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [SerializeField] private RectTransform _handleRect;
         [SerializeField] private Direction _direction;
-        [SerializeField] private float _value;
         public RectTransform handleRect { get => _handleRect; set => _handleRect = value; }
         public Direction direction { get => _direction; set => _direction = value; }
-        public float value { get => _value; set => _value = Mathf.Clamp01(value); }
     }
 
     public class ScrollRect : UIBehaviour
@@ -330,8 +328,6 @@ namespace UnityEngine.UI
         public RectOffset padding { get => _padding; set => _padding = value; }
         public TextAnchor childAlignment { get => _childAlignment; set => _childAlignment = value; }
     }
-
-    public class VerticalLayoutGroup : LayoutGroup { }
 
     public class GridLayoutGroup : LayoutGroup
     {

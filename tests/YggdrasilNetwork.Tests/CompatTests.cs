@@ -105,7 +105,8 @@ namespace YggdrasilNetwork.Tests
             }
             finally
             {
-                Detect();
+                Chainloader.PluginInfos.Remove(Compat.MultiUserChestGuid);
+                Compat.Detect();
             }
         }
 

@@ -16,7 +16,10 @@ namespace YggdrasilNetwork.Tests
         private const string Linked = "piece_runevault_linkedchest";
         private const string Abyssal = "piece_runevault_abyssalchest";
 
-        /// <summary>The player holds the hammer with the piece selected; the tracker queries within five seconds.</summary>
+        /// <summary>
+        /// The player holds the hammer with the piece selected; the tracker queries every five seconds,
+        /// and one that falls within 1.5 s of the last query is skipped, so seven seconds hold a query.
+        /// </summary>
         private static void Select(string prefab)
         {
             Player p = Host.Player;
@@ -24,7 +27,7 @@ namespace YggdrasilNetwork.Tests
                                        ?? World.GiveItem("Hammer");
             if (!p.IsItemEquiped(hammer)) p.EquipItem(hammer);
             p.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>());
-            World.Advance(6f);
+            World.Advance(7f);
             World.Step(3);
         }
 
