@@ -280,6 +280,7 @@ namespace UnityEngine.UI
         }
 
         public void ActivateInputField() => _focused = true;
+        private void OnDisable() => DeactivateInputField();
         public void DeactivateInputField()
         {
             if (!_focused) return;

@@ -276,7 +276,6 @@ namespace YggdrasilNetwork.Tests
             World.Step();
             Assert.False(TerminalWindow.IsOpen || InventoryGui.IsVisible() || Panel.gameObject.activeSelf);
             Assert.False(GUIManager.IsInputBlocked);
-            F<InputField>(Win, "_search").DeactivateInputField();
 
             Host.Player.transform.position = Vector3.zero;
             Open(terminal);
