@@ -82,6 +82,9 @@ namespace YggdrasilNetwork.I18n
         public static void Register()
         {
             LocalizationManager.Instance.GetLocalization().AddTranslation("Spanish", Table);
+            // Jötunn da al juego los tokens de su idioma o, si faltan, los del inglés, su idioma por defecto:
+            // la misma tabla bajo "English" hace que cualquier idioma resuelva los $rv_….
+            LocalizationManager.Instance.GetLocalization().AddTranslation("English", Table);
         }
 
         /// <summary>El texto de la clave con los argumentos aplicados; la clave misma si no existe.</summary>

@@ -164,10 +164,11 @@ namespace YggdrasilNetwork.Network
                 player.Message(MessageHud.MessageType.TopLeft, Texts.T("rv_take_failed"));
                 return;
             }
+            int took = given.Sum(i => i.m_stack);
             foreach (ItemDrop.ItemData item in given)
                 GiveOrDrop(player, item);
 
-            player.Message(MessageHud.MessageType.TopLeft, Texts.T("rv_took", given.Sum(i => i.m_stack), Localize(given[0].m_shared.m_name)));
+            player.Message(MessageHud.MessageType.TopLeft, Texts.T("rv_took", took, Localize(given[0].m_shared.m_name)));
             LinkedChests.Query(true);
             TerminalWindow.NotifyChanged();
         }

@@ -115,15 +115,15 @@ namespace Jotunn.Managers
 
         public CustomLocalization GetLocalization() => _localization;
 
-        /// <summary>Gives the game's Localization the tokens of its language, else English, else the first added.</summary>
+        /// <summary>Gives the game's Localization the tokens of its language, else those of English, Jötunn's default language.</summary>
         internal void Feed()
         {
             Localization game = Localization.instance;
             Dictionary<string, Dictionary<string, string>> all = _localization.m_languages;
-            if (game == null || all.Count == 0) return;
+            if (game == null) return;
             if (!all.TryGetValue(game.GetSelectedLanguage(), out Dictionary<string, string> words)
                 && !all.TryGetValue("English", out words))
-                words = all.Values.First();
+                return;
             foreach (KeyValuePair<string, string> w in words) game.AddWord(w.Key, w.Value);
         }
     }

@@ -3,6 +3,7 @@ using BepInEx.Configuration;
 using Jotunn.Utils;
 using UnityEngine;
 using Xunit;
+using YggdrasilNetwork.I18n;
 using YggdrasilNetwork.Items;
 using YggdrasilNetwork.Models;
 using YggdrasilNetwork.Pieces;
@@ -28,6 +29,17 @@ namespace YggdrasilNetwork.Tests
                 settings.Select(s => s.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly == true)).ToArray());
 
             Assert.Equal("Núcleo de Yggdrasil", Localization.instance.Localize("$rv_core_name"));
+            Localization spanish = Localization.instance;
+            try
+            {
+                new Localization("English");
+                Texts.Register();
+                Assert.Equal("Núcleo de Yggdrasil", Localization.instance.Localize("$rv_core_name"));
+            }
+            finally
+            {
+                Localization.instance = spanish;
+            }
 
             PieceTable hammer = ZNetScene.instance.GetPrefab("_HammerPieceTable").GetComponent<PieceTable>();
             string[] ours = { PieceRegistration.CorePrefab, PieceRegistration.TerminalPrefab, PieceRegistration.PillarPrefab,

@@ -166,10 +166,13 @@ namespace YggdrasilNetwork.Tests
 
             Host.Click(Cell("Wood"), Btn.Right);
             Assert.Equal(41, Count(Inv, "Wood"));
+            int shown = MessageHud.instance.m_shown.Count;
             Input.Press(KeyCode.LeftControl);
             Host.Click(Cell("Wood"));
             Input.Release(KeyCode.LeftControl);
             Assert.Equal(55, Count(Inv, "Wood"));
+            // The stack tops up the 41 held and opens a new one: the messages name all 14 that arrived.
+            Assert.Equal(14, MessageHud.instance.m_shown.Skip(shown).Sum(m => int.Parse(m.Split(' ')[2])));
 
             b.GetInventory().AddItem(World.CreateItem("SwordIron"));
             World.Advance(0.6f);
