@@ -180,6 +180,9 @@ namespace YggdrasilNetwork.Network
         private static Dictionary<int, float> _wardPrefabs;
         private const float OwnerLoadedRange = 200f;
 
+        /// <summary>Cofres que el último pedido de cada peer le listó: solo sobre esos se saca o se guarda.</summary>
+        private static readonly Dictionary<long, HashSet<ZDOID>> Granted = new Dictionary<long, HashSet<ZDOID>>();
+
         // --- Servidor ---
 
         /// <summary>
@@ -265,6 +268,7 @@ namespace YggdrasilNetwork.Network
                 if (BlockedByWard(zdo.GetPosition(), playerId, wards)) continue;
                 containers.Add(zdo);
             }
+            Granted[sender] = new HashSet<ZDOID>(containers.Select(z => z.m_uid));
 
             if (YggdrasilPlugin.DebugLog.Value)
                 YggdrasilPlugin.Log.LogInfo($"[Debug] Servidor: núcleo {core != null}, {pillars.Count} pilares, "
@@ -395,10 +399,18 @@ namespace YggdrasilNetwork.Network
             zdo.Set(ZDOVars.s_items, pkg.GetArray());
         }
 
+        /// <summary>El ZDO del cofre si el último pedido del peer lo listó; si no, null.</summary>
+        private static ZDO GrantedZDO(long sender, ZDOID id)
+        {
+            return Granted.TryGetValue(sender, out HashSet<ZDOID> granted) && granted.Contains(id)
+                ? ZDOMan.instance.GetZDO(id)
+                : null;
+        }
+
         private static void OnTake(long sender, ZPackage pkg)
         {
             if (!ZNet.instance || !ZNet.instance.IsServer()) return;
-            ZDO zdo = ZDOMan.instance.GetZDO(pkg.ReadZDOID());
+            ZDO zdo = GrantedZDO(sender, pkg.ReadZDOID());
             string name = pkg.ReadString();
             int quality = pkg.ReadInt();
             int variant = pkg.ReadInt();
@@ -442,7 +454,7 @@ namespace YggdrasilNetwork.Network
         private static void OnStore(long sender, ZPackage pkg)
         {
             if (!ZNet.instance || !ZNet.instance.IsServer()) return;
-            ZDO zdo = ZDOMan.instance.GetZDO(pkg.ReadZDOID());
+            ZDO zdo = GrantedZDO(sender, pkg.ReadZDOID());
             ZPackage itemsPkg = pkg.ReadPackage();
 
             if (zdo != null && !ServerMayEdit(zdo))
@@ -458,7 +470,7 @@ namespace YggdrasilNetwork.Network
             var rejected = new List<ItemDrop.ItemData>();
             if (!ServerMayEdit(zdo))
             {
-                // Cofre inexistente: no se puede decidir el espacio, se devuelve todo.
+                // Cofre inexistente o fuera de lo listado al jugador: se devuelve todo.
                 rejected.AddRange(incoming);
             }
             else

@@ -204,12 +204,22 @@ namespace YggdrasilNetwork.Tests
         public void AnotherPlayersEnabledWardHidesAFarLinkedChestUnlessItPermitsThePlayer(bool enabled, bool permitted, long wardOwner, bool listed)
         {
             Host.Fresh();
-            World.Place(Linked, new Vector3(1000, 0, 0), 2002);
+            Container chest = World.Place(Linked, new Vector3(1000, 0, 0), 2002).GetComponent<Container>();
+            chest.GetInventory().AddItem(World.CreateItem("Iron", 20));
+            ZDOID id = chest.GetComponent<ZNetView>().GetZDO().m_uid;
             PrivateArea ward = World.Place("guard_stone", new Vector3(1010, 0, 0), wardOwner).GetComponent<PrivateArea>();
             ward.SetEnabled(enabled);
             if (permitted) ward.AddPermitted(World.LocalId, "Vikingo");
             Query();
             Assert.Equal(listed, LinkedChests.Known.Any());
+            // The server takes and stores only in what it listed to the player, whatever chest the request names.
+            var remote = new LinkedChests.RemoteChest { Id = id };
+            LinkedChests.RequestTake(remote, Iron, 5);
+            World.Step(3);
+            Assert.Equal(listed ? 5 : 0, Host.Player.GetInventory().CountItems("$item_iron"));
+            LinkedChests.RequestStore(remote, Host.Player, World.GiveItem("Stone", 3), 3);
+            World.Step(3);
+            Assert.Equal(listed ? 0 : 3, Host.Player.GetInventory().CountItems("$item_stone"));
         }
 
         [Theory]
