@@ -332,9 +332,9 @@ namespace YggdrasilNetwork.Models
             }
             // The glyph scale follows the plate height. A plate 0.30 tall gives scale 0.75 and
             // stroke width 0.018. A plate 0.4 tall gives 1.0 and 0.024.
-            float gmod = h / 0.30f * 0.75f;
+            float glyphScale = h / 0.30f * 0.75f;
             ModelKit.Strokes(mb, Rune, Fehu, n, _ => faceDist + 0.042f, u, y,
-                             gmod, 0.018f * gmod / 0.75f, 0.012f);
+                             glyphScale, 0.018f * glyphScale / 0.75f, 0.012f);
         }
 
         // ---- helpers ----
@@ -359,7 +359,7 @@ namespace YggdrasilNetwork.Models
                 // Maps the collider's own space into the prefab root's local space, so nested,
                 // rotated or scaled children are all measured in one frame. The root's own scale
                 // is cancelled out.
-                var toMine = t.worldToLocalMatrix * col.transform.localToWorldMatrix;
+                var toRoot = t.worldToLocalMatrix * col.transform.localToWorldMatrix;
                 for (int i = 0; i < 8; i++)
                 {
                     // The bits of i pick the corner: 1 sets x, 2 sets y, 4 sets z. All eight
@@ -368,7 +368,7 @@ namespace YggdrasilNetwork.Models
                     var p = local.center + Vector3.Scale(local.extents,
                         new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1,
                                     (i & 4) != 0 ? 1 : -1));
-                    p = toMine.MultiplyPoint3x4(p);
+                    p = toRoot.MultiplyPoint3x4(p);
                     min = Vector3.Min(min, p);
                     max = Vector3.Max(max, p);
                 }

@@ -142,11 +142,11 @@ namespace YggdrasilNetwork.Models
         // tabla cerrada hacia su punta central.
         private static void Gem(MeshBuilder mb, int sub, Vector3[] outline, float thickness, float tableScale)
         {
-            int nth = outline.Length;
+            int count = outline.Length;
 
             // Las dos tablas, atrás y adelante.
-            Vector3[] back = new Vector3[nth], front = new Vector3[nth];
-            for (int i = 0; i < nth; i++)
+            Vector3[] back = new Vector3[count], front = new Vector3[count];
+            for (int i = 0; i < count; i++)
             {
                 back[i] = outline[i] * tableScale + Vector3.forward * thickness;
                 front[i] = outline[i] * tableScale - Vector3.forward * thickness;
@@ -154,9 +154,9 @@ namespace YggdrasilNetwork.Models
 
             // Los lados, de la cintura a cada tabla.
             Vector3 center = Vector3.zero;
-            for (int i = 0; i < nth; i++)
+            for (int i = 0; i < count; i++)
             {
-                int j = (i + 1) % nth;
+                int j = (i + 1) % count;
                 // Orientation uses the origin as the center, so the outline must surround the
                 // origin.
                 mb.Quad(sub, outline[i], outline[j], back[j], back[i], center);
@@ -165,9 +165,9 @@ namespace YggdrasilNetwork.Models
 
             // Las tablas, en triángulos hacia la punta de cada lado.
             Vector3 tipBack = Vector3.forward * thickness, tipFront = -tipBack;
-            for (int i = 0; i < nth; i++)
+            for (int i = 0; i < count; i++)
             {
-                int j = (i + 1) % nth;
+                int j = (i + 1) % count;
                 mb.Tri(sub, back[i], back[j], tipBack, center);
                 mb.Tri(sub, front[i], front[j], tipFront, center);
             }
@@ -188,7 +188,7 @@ namespace YggdrasilNetwork.Models
                 b[i] = pos + rot * (d * rBottom + Vector3.up * yBottom);
                 t[i] = pos + rot * (d * rTop + Vector3.up * yTop);
             }
-            Vector3 extreme = pos + rot * (Vector3.up * yTip), exteriorBottom = pos + rot * (Vector3.up * yBottomTip);
+            Vector3 topTip = pos + rot * (Vector3.up * yTip), bottomTip = pos + rot * (Vector3.up * yBottomTip);
             // The midpoint between the two tips lies inside the spire and orients every face
             // outward.
             Vector3 center = pos + rot * (Vector3.up * ((yTip + yBottomTip) * 0.5f));
@@ -196,8 +196,8 @@ namespace YggdrasilNetwork.Models
             {
                 int j = (i + 1) % sides;
                 mb.Quad(sub, b[i], b[j], t[j], t[i], center);      // el cuerpo
-                mb.Tri(sub, t[i], t[j], extreme, center);          // la punta de arriba
-                mb.Tri(sub, b[i], b[j], exteriorBottom, center);   // la punta de abajo
+                mb.Tri(sub, t[i], t[j], topTip, center);           // la punta de arriba
+                mb.Tri(sub, b[i], b[j], bottomTip, center);        // la punta de abajo
             }
         }
 
@@ -253,14 +253,14 @@ namespace YggdrasilNetwork.Models
             }
 
             mesh.RecalculateBounds();
-            Vector3 size2 = mesh.bounds.size;
-            float max = Mathf.Max(size2.x, Mathf.Max(size2.y, size2.z));
+            Vector3 meshSize = mesh.bounds.size;
+            float meshMax = Mathf.Max(meshSize.x, Mathf.Max(meshSize.y, meshSize.z));
             GameObject holder = ModelKit.Child(t, "YggdrasilModel", prefab.layer, mesh, materials);
             holder.transform.localPosition = c;
             // This scales the new mesh's largest side to the original's largest side. For example,
             // an original of 0.6 and a mesh of 1.0 give a scale of 0.6. The 0.01 floor prevents
             // division by zero for a flat or empty mesh.
-            holder.transform.localScale = Vector3.one * (size / Mathf.Max(0.01f, max));
+            holder.transform.localScale = Vector3.one * (size / Mathf.Max(0.01f, meshMax));
         }
     }
 

@@ -165,9 +165,9 @@ namespace YggdrasilNetwork.Models
                         string shader = m.shader.name;
                         // An exact Custom/Piece shader always qualifies. Other shaders with Piece
                         // in their name qualify only when the material name has no "snow".
-                        bool rock = shader == "Custom/Piece" ||
-                                    (shader.Contains("Piece") && !m.name.ToLower().Contains("snow"));
-                        if (rock)
+                        bool pieceMaterial = shader == "Custom/Piece" ||
+                                             (shader.Contains("Piece") && !m.name.ToLower().Contains("snow"));
+                        if (pieceMaterial)
                         {
                             _base = m;
                             Diag("Modelos: material base de " + name + " (" + m.name + ", shader " + shader + ")");

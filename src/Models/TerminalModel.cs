@@ -87,31 +87,31 @@ namespace YggdrasilNetwork.Models
 
         private static Mesh BuildMesh()
         {
-            MeshBuilder madr = new MeshBuilder(5);
+            MeshBuilder mb = new MeshBuilder(5);
 
             // Two runners along x, 0 to 0.07 high, at z = ±0.17.
-            madr.Box(Wood, new Vector3(0f, 0.035f, 0.17f), new Vector3(1.25f, 0.07f, 0.22f));
-            madr.Box(Wood, new Vector3(0f, 0.035f, -0.17f), new Vector3(1.25f, 0.07f, 0.22f));
+            mb.Box(Wood, new Vector3(0f, 0.035f, 0.17f), new Vector3(1.25f, 0.07f, 0.22f));
+            mb.Box(Wood, new Vector3(0f, 0.035f, -0.17f), new Vector3(1.25f, 0.07f, 0.22f));
             // Cross pieces on top of the runners, 0.07 to 0.13 high, at x = ±0.45.
-            madr.Box(Wood, new Vector3(0.45f, 0.1f, 0f), new Vector3(0.16f, 0.06f, 0.62f));
-            madr.Box(Wood, new Vector3(-0.45f, 0.1f, 0f), new Vector3(0.16f, 0.06f, 0.62f));
+            mb.Box(Wood, new Vector3(0.45f, 0.1f, 0f), new Vector3(0.16f, 0.06f, 0.62f));
+            mb.Box(Wood, new Vector3(-0.45f, 0.1f, 0f), new Vector3(0.16f, 0.06f, 0.62f));
             // Stone base from 0.1 to 0.3, ending at SlabBottom.
-            madr.Box(BaseStone, new Vector3(0f, 0.2f, 0f), new Vector3(1.04f, 0.2f, 0.48f));
-            madr.Box(Metal, new Vector3(0.4f, 0.22f, 0f), new Vector3(0.06f, 0.22f, 0.52f));
-            madr.Box(Metal, new Vector3(-0.4f, 0.22f, 0f), new Vector3(0.06f, 0.22f, 0.52f));
+            mb.Box(BaseStone, new Vector3(0f, 0.2f, 0f), new Vector3(1.04f, 0.2f, 0.48f));
+            mb.Box(Metal, new Vector3(0.4f, 0.22f, 0f), new Vector3(0.06f, 0.22f, 0.52f));
+            mb.Box(Metal, new Vector3(-0.4f, 0.22f, 0f), new Vector3(0.06f, 0.22f, 0.52f));
             // Slab from 0.3 to 1.45 (0.875 ± 0.575), i.e. SlabBottom to SlabTop. It is 0.88 by
             // 0.22, twice SlabHalfW and SlabHalfT.
-            madr.Box(Stone, new Vector3(0f, 0.875f, 0f), new Vector3(0.88f, 1.15f, 0.22f));
+            mb.Box(Stone, new Vector3(0f, 0.875f, 0f), new Vector3(0.88f, 1.15f, 0.22f));
             // Two bevels narrow the top: width 0.88 to 0.68 up to 1.55, then to 0.36 at 1.62.
-            Bevel(madr, SlabTop, 1.55f, SlabHalfW, 0.34f, SlabHalfT, SlabHalfT);
-            Bevel(madr, 1.55f, 1.62f, 0.34f, 0.18f, SlabHalfT, 0.1f);
+            Bevel(mb, SlabTop, 1.55f, SlabHalfW, 0.34f, SlabHalfT, SlabHalfT);
+            Bevel(mb, 1.55f, 1.62f, 0.34f, 0.18f, SlabHalfT, 0.1f);
             // Front and back: metal frame, two columns and two rows of small runes, and a
             // framed panel with two larger runes in the middle.
             foreach (Vector3 n in new[] { Vector3.forward, Vector3.back })
             {
                 // On the back face the tangent is +x, so u still runs to the viewer's right and
                 // both faces look alike from outside.
-                ModelKit.Frame(madr, Metal, n, Front, 0.37f, 0.4f, 1.37f, 0.035f, 0.022f);
+                ModelKit.Frame(mb, Metal, n, Front, 0.37f, 0.4f, 1.37f, 0.035f, 0.022f);
                 int row = 0;
                 // Float loop: y takes 0.52 + 0.105k for k = 0..6, seven rows up to 1.15. The next
                 // value, 1.255, exceeds the limit.
@@ -119,9 +119,9 @@ namespace YggdrasilNetwork.Models
                 {
                     // Columns sit at u = ±0.3. Scale 0.22 makes each small rune about 0.066 high,
                     // and the right column starts two glyphs later.
-                    ModelKit.Strokes(madr, Rune, ModelKit.Glyphs[row % ModelKit.Glyphs.Length],
+                    ModelKit.Strokes(mb, Rune, ModelKit.Glyphs[row % ModelKit.Glyphs.Length],
                         n, Front, -0.3f, y, 0.22f, 0.012f, 0.012f);
-                    ModelKit.Strokes(madr, Rune, ModelKit.Glyphs[(row + 2) % ModelKit.Glyphs.Length],
+                    ModelKit.Strokes(mb, Rune, ModelKit.Glyphs[(row + 2) % ModelKit.Glyphs.Length],
                         n, Front, 0.3f, y, 0.22f, 0.012f, 0.012f);
                     row++;
                 }
@@ -129,18 +129,18 @@ namespace YggdrasilNetwork.Models
                 {
                     // Adding 4 and 5 keeps the index non-negative down to i = -2, since % of a
                     // negative number is negative in C#.
-                    ModelKit.Strokes(madr, Rune, ModelKit.Glyphs[(i + 4) % ModelKit.Glyphs.Length],
+                    ModelKit.Strokes(mb, Rune, ModelKit.Glyphs[(i + 4) % ModelKit.Glyphs.Length],
                         n, Front, i * 0.105f, 1.29f, 0.22f, 0.012f, 0.012f);
-                    ModelKit.Strokes(madr, Rune, ModelKit.Glyphs[(i + 5) % ModelKit.Glyphs.Length],
+                    ModelKit.Strokes(mb, Rune, ModelKit.Glyphs[(i + 5) % ModelKit.Glyphs.Length],
                         n, Front, i * 0.105f, 0.48f, 0.22f, 0.012f, 0.012f);
                 }
                 // This inner frame uses the rune material so it glows. It spans 0.66 to 1.14
                 // around the large runes, which reach about 0.81 to 0.99 at scale 0.62.
-                ModelKit.Frame(madr, Rune, n, Front, 0.17f, 0.66f, 1.14f, 0.016f, 0.012f);
-                ModelKit.Strokes(madr, Rune, ModelKit.Glyphs[2], n, Front, -0.075f, 0.9f, 0.62f, 0.022f, 0.018f);
-                ModelKit.Strokes(madr, Rune, ModelKit.Glyphs[3], n, Front, 0.075f, 0.9f, 0.62f, 0.022f, 0.018f);
+                ModelKit.Frame(mb, Rune, n, Front, 0.17f, 0.66f, 1.14f, 0.016f, 0.012f);
+                ModelKit.Strokes(mb, Rune, ModelKit.Glyphs[2], n, Front, -0.075f, 0.9f, 0.62f, 0.022f, 0.018f);
+                ModelKit.Strokes(mb, Rune, ModelKit.Glyphs[3], n, Front, 0.075f, 0.9f, 0.62f, 0.022f, 0.018f);
             }
-            return madr.Build("YggdrasilTerminal");
+            return mb.Build("YggdrasilTerminal");
         }
     }
 }

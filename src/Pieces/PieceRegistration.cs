@@ -29,7 +29,7 @@ namespace YggdrasilNetwork.Pieces
             PrefabManager.OnVanillaPrefabsAvailable -= AddPieces;
 
             // Núcleo: encima de stone_pillar
-            PieceConfig corePieces = new PieceConfig
+            PieceConfig coreConfig = new PieceConfig
             {
                 Name = "$rv_core_name",
                 Icon = Visuals.Icon("core"),
@@ -43,7 +43,7 @@ namespace YggdrasilNetwork.Pieces
                     new RequirementConfig("SurtlingCore", 1, 0, true),
                 }
             };
-            CustomPiece core = new CustomPiece(CorePrefab, "stone_pillar", corePieces);
+            CustomPiece core = new CustomPiece(CorePrefab, "stone_pillar", coreConfig);
             core.PiecePrefab.AddComponent<StorageCore>();
             core.PiecePrefab.AddComponent<RangeMarker>();
             // False means the custom model was not applied. The base mesh is then tinted and lit
@@ -68,7 +68,7 @@ namespace YggdrasilNetwork.Pieces
                 ? "piece_table" : "stone_pillar";
             // Each requirement is item, amount, 0 extra per level, and recovered on
             // deconstruction.
-            PieceConfig terminalPieces = new PieceConfig
+            PieceConfig terminalConfig = new PieceConfig
             {
                 Name = "$rv_terminal_name",
                 Icon = Visuals.Icon("terminal"),
@@ -82,7 +82,7 @@ namespace YggdrasilNetwork.Pieces
                     new RequirementConfig("SurtlingCore", 1, 0, true),
                 }
             };
-            CustomPiece terminal = new CustomPiece(TerminalPrefab, terminalBasePrefab, terminalPieces);
+            CustomPiece terminal = new CustomPiece(TerminalPrefab, terminalBasePrefab, terminalConfig);
             terminal.PiecePrefab.AddComponent<AccessTerminal>();
             if (TerminalModel.Apply(terminal.PiecePrefab))
             {
@@ -100,7 +100,7 @@ namespace YggdrasilNetwork.Pieces
             // Pilar de runas
             string pillarBasePrefab = PrefabManager.Instance.GetPrefab("wood_pole2") != null
                 ? "wood_pole2" : "stone_pillar";
-            PieceConfig pillarPieces = new PieceConfig
+            PieceConfig pillarConfig = new PieceConfig
             {
                 Name = "$rv_pillar_name",
                 Icon = Visuals.Icon("pillar"),
@@ -114,7 +114,7 @@ namespace YggdrasilNetwork.Pieces
                     new RequirementConfig("TrophyGoblinShaman", 1, 0, true),
                 }
             };
-            CustomPiece pillar = new CustomPiece(PillarPrefab, pillarBasePrefab, pillarPieces);
+            CustomPiece pillar = new CustomPiece(PillarPrefab, pillarBasePrefab, pillarConfig);
             // The tint applies only when the model fails. The rune-colour light below is added
             // either way.
             if (!PillarModel.Apply(pillar.PiecePrefab))
@@ -131,7 +131,7 @@ namespace YggdrasilNetwork.Pieces
             PieceManager.Instance.AddPiece(pillar);
 
             // Baúl enlazado: encima del baúl de hierro negro
-            PieceConfig linkedPieces = new PieceConfig
+            PieceConfig linkedConfig = new PieceConfig
             {
                 Name = "$rv_linked_name",
                 Icon = Visuals.Icon("linked"),
@@ -146,7 +146,7 @@ namespace YggdrasilNetwork.Pieces
                     new RequirementConfig("TrophyDraugr", 1, 0, true),
                 }
             };
-            CustomPiece linked = new CustomPiece(LinkedChestPrefab, "piece_chest_blackmetal", linkedPieces);
+            CustomPiece linked = new CustomPiece(LinkedChestPrefab, "piece_chest_blackmetal", linkedConfig);
             linked.PiecePrefab.AddComponent<LinkedChest>();
             Visuals.Tint(linked.PiecePrefab, new Color(0.55f, 0.72f, 1.15f), Visuals.RuneBlue * 0.15f);
             ModelKit.RecolorAccents(linked.PiecePrefab, new Color(0.6f, 2.2f, 4.5f));
@@ -159,7 +159,7 @@ namespace YggdrasilNetwork.Pieces
             PieceManager.Instance.AddPiece(linked);
 
             // Baúl abismal
-            PieceConfig abyssalPieces = new PieceConfig
+            PieceConfig abyssalConfig = new PieceConfig
             {
                 Name = "$rv_abyssal_name",
                 Icon = Visuals.Icon("abyssal"),
@@ -173,7 +173,7 @@ namespace YggdrasilNetwork.Pieces
                     new RequirementConfig("TrophyJotunWitch", 1, 0, true),
                 }
             };
-            CustomPiece abyssal = new CustomPiece(AbyssalChestPrefab, "piece_chest_blackmetal", abyssalPieces);
+            CustomPiece abyssal = new CustomPiece(AbyssalChestPrefab, "piece_chest_blackmetal", abyssalConfig);
             abyssal.PiecePrefab.AddComponent<AbyssalChest>();
             Visuals.Tint(abyssal.PiecePrefab, new Color(0.42f, 0.34f, 0.55f), Visuals.RunePurple * 0.2f);
             ModelKit.RecolorAccents(abyssal.PiecePrefab, new Color(0.9f, 0.2f, 1.8f));
