@@ -112,12 +112,12 @@ namespace YggdrasilNetwork.Models
             // aro de piedra alrededor de la base
             float x0 = min.x - 0.02f - 0.24f, x1 = max.x + 0.02f + 0.24f;
             float z0 = min.z - 0.02f - 0.24f, z1 = max.z + 0.02f + 0.24f;
-            mb.Box(3, new Vector3(c.x, min.y + 0.10f, z1 - 0.12f), new Vector3(x1 - x0, 0.2f, 0.24f));
-            mb.Box(3, new Vector3(c.x, min.y + 0.10f, z0 + 0.12f), new Vector3(x1 - x0, 0.2f, 0.24f));
+            mb.Box(Stone, new Vector3(c.x, min.y + 0.10f, z1 - 0.12f), new Vector3(x1 - x0, 0.2f, 0.24f));
+            mb.Box(Stone, new Vector3(c.x, min.y + 0.10f, z0 + 0.12f), new Vector3(x1 - x0, 0.2f, 0.24f));
             // The short sides are shortened by twice the ring thickness (0.48) because the long
             // sides already cover the corners.
-            mb.Box(3, new Vector3(x1 - 0.12f, min.y + 0.10f, c.z), new Vector3(0.24f, 0.2f, z1 - z0 - 0.48f));
-            mb.Box(3, new Vector3(x0 + 0.12f, min.y + 0.10f, c.z), new Vector3(0.24f, 0.2f, z1 - z0 - 0.48f));
+            mb.Box(Stone, new Vector3(x1 - 0.12f, min.y + 0.10f, c.z), new Vector3(0.24f, 0.2f, z1 - z0 - 0.48f));
+            mb.Box(Stone, new Vector3(x0 + 0.12f, min.y + 0.10f, c.z), new Vector3(0.24f, 0.2f, z1 - z0 - 0.48f));
 
             // runas pequeñas recorriendo la base
             var sides = new[]

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
@@ -72,7 +71,7 @@ namespace YggdrasilNetwork.Network
             long remote = pkg.ReadLong();
             ZNetView nview = ContainerRegistry.NView(chest);
             var taken = nview && nview.IsOwner() ? TakeFrom(chest, pkg) : new List<ItemDrop.ItemData>();
-            ZRoutedRpc.instance.InvokeRoutedRPC(remote, "RuneVault_RemoteTakeResult", Pack(taken));
+            ZRoutedRpc.instance.InvokeRoutedRPC(remote, LinkedChests.TakeResultRpc, Pack(taken));
         }
 
         private static List<ItemDrop.ItemData> TakeFrom(Container chest, ZPackage pkg)
@@ -112,7 +111,7 @@ namespace YggdrasilNetwork.Network
         {
             long remote = pkg.ReadLong();
             List<ItemDrop.ItemData> incoming = Unpack(pkg.ReadPackage());
-            ZRoutedRpc.instance.InvokeRoutedRPC(remote, "RuneVault_RemoteStoreResult", StoreInto(chest, incoming));
+            ZRoutedRpc.instance.InvokeRoutedRPC(remote, LinkedChests.StoreResultRpc, StoreInto(chest, incoming));
         }
 
         private static ZPackage StoreInto(Container chest, List<ItemDrop.ItemData> incoming)
@@ -129,7 +128,7 @@ namespace YggdrasilNetwork.Network
                 foreach (ItemDrop.ItemData item in incoming)
                 {
                     // Store the part that fits and hand the rest back to the player.
-                    int fits = ChestRpc.MaxFit(inv, item, item.m_stack);
+                    int fits = MaxFit(inv, item, item.m_stack);
                     if (fits > 0)
                     {
                         ItemDrop.ItemData part = item.Clone();

@@ -152,7 +152,7 @@ namespace YggdrasilNetwork.Network
             return false;
         }
 
-        internal static void RequestTake(LinkedChests.RemoteChest chest, NetworkItem entry, int amount)
+        internal static void RequestTake(RemoteChest chest, NetworkItem entry, int amount)
         {
             var pkg = new ZPackage();
             pkg.Write(chest.Id);
@@ -163,7 +163,7 @@ namespace YggdrasilNetwork.Network
             ZRoutedRpc.instance.InvokeRoutedRPC(TakeRpc, pkg);
         }
 
-        internal static void RequestStore(LinkedChests.RemoteChest chest, Player player,
+        internal static void RequestStore(RemoteChest chest, Player player,
             ItemDrop.ItemData item, int amount)
         {
             ItemDrop.ItemData clone = item.Clone();
@@ -210,8 +210,8 @@ namespace YggdrasilNetwork.Network
             long playerId = pkg.ReadLong();
             int coreHash = CorePrefab.GetStableHashCode();
             int pillarHash = PillarPrefab.GetStableHashCode();
-            int linkedHash = LinkedChests.Prefab.GetStableHashCode();
-            int abyssalHash = LinkedChests.AbyssalPrefab.GetStableHashCode();
+            int linkedHash = Prefab.GetStableHashCode();
+            int abyssalHash = AbyssalPrefab.GetStableHashCode();
             HashSet<int> storage = StoragePrefabs();
 
             // ZDOMan/ZNetScene/ZDO están sin sincronizar: esto se resuelve en el hilo principal.
@@ -424,7 +424,7 @@ namespace YggdrasilNetwork.Network
                 transfer.Write(quality);
                 transfer.Write(variant);
                 transfer.Write(amount);
-                ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), zdo.m_uid, "RuneVault_TakeFor", transfer);
+                ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), zdo.m_uid, ChestRpc.TakeForRpc, transfer);
                 return;
             }
 
@@ -462,7 +462,7 @@ namespace YggdrasilNetwork.Network
                 var transfer = new ZPackage();
                 transfer.Write(sender);
                 transfer.Write(itemsPkg);
-                ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), zdo.m_uid, "RuneVault_StoreFor", transfer);
+                ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), zdo.m_uid, ChestRpc.StoreForRpc, transfer);
                 return;
             }
 

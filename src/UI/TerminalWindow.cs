@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using YggdrasilNetwork.Items;
 using YggdrasilNetwork.Network;
 using YggdrasilNetwork.Pieces;
 
@@ -269,8 +270,8 @@ namespace YggdrasilNetwork.UI
                 return false;
             }
             string prefab = item.m_dropPrefab.name;
-            return prefab == "RuneVault_AccessRune"
-                || prefab == "RuneVault_VoidRune";
+            return prefab == AccessRune.AccessPrefab
+                || prefab == AccessRune.VoidPrefab;
         }
 
         internal static void StoreFromInventory(ItemDrop.ItemData item, int amount = -1)
