@@ -1,4 +1,3 @@
-using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;

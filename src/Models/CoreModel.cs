@@ -3,7 +3,7 @@ using UnityEngine;
 namespace YggdrasilNetwork.Models
 {
     /// <summary>
-    /// Núcleo del teletransporte, modelo propio.
+    /// Núcleo de la red, modelo propio.
     /// </summary>
     internal static class CoreModel
     {

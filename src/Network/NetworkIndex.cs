@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using HarmonyLib;
 using UnityEngine;
-using Logger = Jotunn.Logger;
 
 namespace YggdrasilNetwork.Network;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using Jotunn.Extensions;
 using YggdrasilNetwork.Pieces;
 using YggdrasilNetwork.UI;
 using static ItemDrop;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using YggdrasilNetwork.Models;
 
 namespace YggdrasilNetwork.Pieces
 {

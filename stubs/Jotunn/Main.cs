@@ -1,4 +1,4 @@
-// Stand-in for Jötunn's own plugin, its logger, extensions and utilities (Jotunn.dll).
+// Stand-in for Jötunn's own plugin, its logger and utilities (Jotunn.dll).
 using System.IO;
 using BepInEx;
 using BepInEx.Logging;
@@ -28,15 +28,6 @@ namespace Jotunn
         public static void LogWarning(object data) => Source.LogWarning(data);
         public static void LogError(object data) => Source.LogError(data);
         public static void LogDebug(object data) => Source.LogDebug(data);
-    }
-}
-
-namespace Jotunn.Extensions
-{
-    public static class GameObjectExtensions
-    {
-        public static T GetOrAddComponent<T>(this GameObject go) where T : Component =>
-            go.GetComponent<T>() ?? go.AddComponent<T>();
     }
 }
 
